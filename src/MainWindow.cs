@@ -808,4 +808,31 @@ namespace LanteZa
             }
         }
     }
+
+    /// <summary>
+    /// Turns an exclusion's state icon path into the name of its group, so that pending adds,
+    /// existing items and pending removes stand together.
+    /// </summary>
+    public class ImagePathToGroupConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            switch (value as string)
+            {
+                case "Images/TobeAdded.ico":
+                    return "To be added";
+                case "Images/Existed.ico":
+                    return "Existed";
+                case "Images/TobeRemoved.ico":
+                    return "To be removed";
+                default:
+                    return value;
+            }
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            throw new NotSupportedException();
+        }
+    }
 }

@@ -111,6 +111,16 @@ namespace LanteZa
         public ExcludedItemUpdateOption DataSrcUpdate { get; set; }
     }
 
+    /// <summary>
+    /// What UWFDataProvider still has to do with an exclusion entry: nothing, add it, or remove it.
+    /// </summary>
+    public enum ExcludedItemUpdateOption
+    {
+        None,
+        Add,
+        Remove
+    }
+
     internal class RegistryKeyValuePair
     {
         public string Key { get; set; }

@@ -960,6 +960,21 @@ namespace LanteZa
     }
 
     /// <summary>
+    /// The setting that UWFDataProvider.UpdateUWFConfiguration applies.
+    /// </summary>
+    public enum UpdateOption
+    {
+        OverlaySize,
+        WarningPercentage,
+        CriticalPercentage,
+        RebootDelay,
+        FileExclusion,
+        RegistryExclusion,
+        UWFStateChange,
+        UWFServicingChange
+    }
+
+    /// <summary>
     /// Shows the wait cursor for the lifetime of a using block and restores the previous override
     /// on Dispose, so nested instances unwind correctly when disposed in reverse order.
     /// </summary>
