@@ -166,10 +166,11 @@ namespace LanteZa
 
                 // Percentages are derived from the stored byte thresholds over the next-session
                 // maximum size and rounded to two decimals before scaling, e.g. 768/1024 = 0.75
-                // gives 75. A MaxOverlaySizeNext of zero makes the division yield infinity or NaN
+                // gives 75; the scaled value is rounded too, since 0.29 * 100 falls just short of
+                // 29. A MaxOverlaySizeNext of zero makes the division yield infinity or NaN
                 // before the int cast.
-                uwfConfig.WaringPercentage = (int)(Round((double)uwfConfig.WarningThreshold / (double)uwfConfig.MaxOverlaySizeNext) * 100);
-                uwfConfig.CriticalPercentage = (int)(Round((double)uwfConfig.CriticalThreshold / (double)uwfConfig.MaxOverlaySizeNext) * 100);
+                uwfConfig.WaringPercentage = (int)Math.Round(Round((double)uwfConfig.WarningThreshold / (double)uwfConfig.MaxOverlaySizeNext) * 100);
+                uwfConfig.CriticalPercentage = (int)Math.Round(Round((double)uwfConfig.CriticalThreshold / (double)uwfConfig.MaxOverlaySizeNext) * 100);
 
                 // RebootDelay lives in this application's registry key rather than in WMI, and
                 // must be an int value or the cast throws.

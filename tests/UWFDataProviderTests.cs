@@ -219,12 +219,13 @@ namespace LanteZa.Tests
             UWFDataProvider provider = new UWFDataProvider();
             WMIDataSource dataSource = new WMIDataSource();
 
-            dataSource.SetWarningThreshold((uint)(2048 * (50 / 100d)));
+            // 29 percent of 2048 is 593, which reads back as 0.29 and so as 29 again.
+            dataSource.SetWarningThreshold((uint)(2048 * (29 / 100d)));
             dataSource.SetCriticalThreshold((uint)(2048 * (60 / 100d)));
 
             UwfConfig config = provider.GetUWFConfiguration();
-            Assert.Equal(1024u, config.WarningThreshold);
-            Assert.Equal(50, config.WaringPercentage);
+            Assert.Equal(593u, config.WarningThreshold);
+            Assert.Equal(29, config.WaringPercentage);
             Assert.Equal(1228u, config.CriticalThreshold);
             Assert.Equal(60, config.CriticalPercentage);
         }
