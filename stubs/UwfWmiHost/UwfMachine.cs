@@ -200,6 +200,23 @@ namespace System.Management
             }
         }
 
+        /// <summary>
+        /// Adds to a session's file or registry exclusions, once whatever its case.
+        /// </summary>
+        private static uint AddExclusion(List<string> exclusions, string item)
+        {
+            if (!exclusions.Contains(item, StringComparer.OrdinalIgnoreCase))
+            {
+                exclusions.Add(item);
+            }
+            return Done;
+        }
+
+        private static uint RemoveExclusion(List<string> exclusions, string item)
+        {
+            return exclusions.RemoveAll(e => string.Equals(e, item, StringComparison.OrdinalIgnoreCase)) > 0 ? Done : NotFound;
+        }
+
         private uint RegistryFilterMethod(List<string> exclusions, string method, ManagementBaseObject inParameters, ManagementBaseObject outParameters)
         {
             string key = Argument(inParameters, "RegistryKey");
@@ -209,13 +226,9 @@ namespace System.Management
                     outParameters["ExcludedKeys"] = exclusions.Select(k => (ManagementBaseObject)new ManagementObject(NoMethod, "RegistryKey", k)).ToArray();
                     return Done;
                 case "AddExclusion":
-                    if (!exclusions.Contains(key, StringComparer.OrdinalIgnoreCase))
-                    {
-                        exclusions.Add(key);
-                    }
-                    return Done;
+                    return AddExclusion(exclusions, key);
                 case "RemoveExclusion":
-                    return exclusions.RemoveAll(k => string.Equals(k, key, StringComparison.OrdinalIgnoreCase)) > 0 ? Done : NotFound;
+                    return RemoveExclusion(exclusions, key);
                 case "CommitRegistry":
                     CommittedRegistryValues.Add(key + "\\" + Argument(inParameters, "ValueName"));
                     return Done;
@@ -233,13 +246,9 @@ namespace System.Management
                     outParameters["ExcludedFiles"] = exclusions.Select(f => (ManagementBaseObject)new ManagementObject(NoMethod, "FileName", f)).ToArray();
                     return Done;
                 case "AddExclusion":
-                    if (!exclusions.Contains(fileName, StringComparer.OrdinalIgnoreCase))
-                    {
-                        exclusions.Add(fileName);
-                    }
-                    return Done;
+                    return AddExclusion(exclusions, fileName);
                 case "RemoveExclusion":
-                    return exclusions.RemoveAll(f => string.Equals(f, fileName, StringComparison.OrdinalIgnoreCase)) > 0 ? Done : NotFound;
+                    return RemoveExclusion(exclusions, fileName);
                 case "RemoveAllExclusions":
                     exclusions.Clear();
                     return Done;
