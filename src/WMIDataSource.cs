@@ -324,11 +324,11 @@ namespace LanteZa
                     // volumes[i] and drivers[i] must describe the same volume. Every method below
                     // that takes both lists depends on this pairing.
                     volumes.Add(volume);
-                    // Volumes without a drive letter use the volume name in its place. This keeps
-                    // both lists the same length and gives every entry a key.
+                    // Volumes without a drive letter get an empty one, which is how their instance
+                    // key reads. This keeps both lists the same length.
                     if (driver == null)
                     {
-                        driver = volume;
+                        driver = string.Empty;
                     }
                     drivers.Add(driver);
                 }

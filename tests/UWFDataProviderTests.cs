@@ -257,6 +257,14 @@ namespace LanteZa.Tests
             Assert.Equal("Images/TobeRemoved.ico", Mark(config.ExcludedFiles, @"C:\Kept"));
 
             Assert.Throws<System.ArgumentOutOfRangeException>(() => dataSource.AddExclusion(@"E:\Logs", false, volumes, drives));
+
+            // A protected volume without a drive letter is listed too, and the others still are.
+            UwfVolume noLetter = new UwfVolume { VolumeName = @"\\?\Volume{0f}\", Protected = true };
+            noLetter.NextExclusions.Add(@"\Data");
+            m_machine.Volumes.Add(noLetter);
+            config = new UWFDataProvider().GetUWFConfiguration();
+            Assert.Equal("Images/TobeAdded.ico", Mark(config.ExcludedFiles, @"\Data"));
+            Assert.Equal("Images/TobeAdded.ico", Mark(config.ExcludedFiles, @"D:\Logs"));
         }
 
         [Fact]
