@@ -19,8 +19,8 @@ namespace LanteZa
         private static UWFDataProvider m_dataProvider;
 
         /// <summary>
-        /// Runs before any window is built. On failure m_dataProvider stays null and only a message
-        /// is shown, so DataProvider can return null.
+        /// Runs before any window is built. On failure a message is shown and the process ends, as
+        /// the message says, since there is nothing to manage without the data provider.
         /// </summary>
         static App()
         {
@@ -31,6 +31,7 @@ namespace LanteZa
             catch
             {
                 MessageBox.Show("Your application will quit now.", "UWF initialization failed");
+                Environment.Exit(1);
             }
         }
 

@@ -124,7 +124,17 @@ namespace LanteZa
 
         void UpdateConsumptionUI()
         {
-            UInt32 consumption = App.DataProvider.GetOverlayConsumption();
+            UInt32 consumption;
+            try
+            {
+                consumption = App.DataProvider.GetOverlayConsumption();
+            }
+            catch
+            {
+                // An exception left on this worker thread would end the program; a failed poll
+                // keeps the last value shown, and the next tick reads again.
+                return;
+            }
 
             // Controls may only be touched on the dispatcher thread; BeginInvoke queues the update
             // without waiting for it.
@@ -392,6 +402,7 @@ namespace LanteZa
             using (WaitCursor waitCursor = new WaitCursor())
             {
                 IList selectedItems = lstExclusionFiles.SelectedItems;
+                Dictionary<ExcludedFile, string> oldImagePaths = new Dictionary<ExcludedFile, string>();
                 // Only items that are existing or pending add are switched to pending remove;
                 // others in the selection stay as they are.
                 foreach (object obj in selectedItems)
@@ -400,14 +411,22 @@ namespace LanteZa
                     if ((file.ImagePath == "Images/TobeAdded.ico") ||
                         (file.ImagePath == "Images/Existed.ico"))
                     {
+                        oldImagePaths[file] = file.ImagePath;
                         file.DataSrcUpdate = ExcludedItemUpdateOption.Remove;
                         file.ImagePath = "Images/TobeRemoved.ico";
                     }
                 }
 
-                // Unlike the registry handlers, a failure here is not caught and the changed icons
-                // are not reverted.
-                App.DataProvider.UpdateUWFConfiguration(m_uwfConfig, UpdateOption.FileExclusion);
+                // As in the registry handlers, a failure is shown and the changed items reverted.
+                try
+                {
+                    App.DataProvider.UpdateUWFConfiguration(m_uwfConfig, UpdateOption.FileExclusion);
+                }
+                catch (Exception excep)
+                {
+                    RevertExcludedItems(oldImagePaths);
+                    MessageBox.Show(excep.Message, "Remove exclusion failed");
+                }
             }
         }
 
@@ -416,17 +435,27 @@ namespace LanteZa
             using (WaitCursor waitCursor = new WaitCursor())
             {
                 IList selectedItems = lstExclusionFiles.SelectedItems;
+                Dictionary<ExcludedFile, string> oldImagePaths = new Dictionary<ExcludedFile, string>();
                 foreach (object obj in selectedItems)
                 {
                     ExcludedFile file = (ExcludedFile)obj;
                     if (file.ImagePath == "Images/TobeRemoved.ico")
                     {
+                        oldImagePaths[file] = file.ImagePath;
                         file.DataSrcUpdate = ExcludedItemUpdateOption.Add;
                         file.ImagePath = "Images/Existed.ico";
                     }
                 }
 
-                App.DataProvider.UpdateUWFConfiguration(m_uwfConfig, UpdateOption.FileExclusion);
+                try
+                {
+                    App.DataProvider.UpdateUWFConfiguration(m_uwfConfig, UpdateOption.FileExclusion);
+                }
+                catch (Exception excep)
+                {
+                    RevertExcludedItems(oldImagePaths);
+                    MessageBox.Show(excep.Message, "Add exclusion failed");
+                }
             }
         }
 
@@ -435,11 +464,13 @@ namespace LanteZa
             using (WaitCursor waitCursor = new WaitCursor())
             {
                 IList selectedItems = lstExclusionRegistry.SelectedItems;
+                Dictionary<ExcludedFile, string> oldImagePaths = new Dictionary<ExcludedFile, string>();
                 foreach (object obj in selectedItems)
                 {
                     ExcludedFile file = (ExcludedFile)obj;
                     if (file.ImagePath == "Images/TobeRemoved.ico")
                     {
+                        oldImagePaths[file] = file.ImagePath;
                         file.DataSrcUpdate = ExcludedItemUpdateOption.Add;
                         file.ImagePath = "Images/Existed.ico";
                     }
@@ -452,6 +483,7 @@ namespace LanteZa
                 }
                 catch (Exception excep)
                 {
+                    RevertExcludedItems(oldImagePaths);
                     MessageBox.Show(excep.Message, "Add exclusion failed");
                 }
             }
@@ -462,12 +494,14 @@ namespace LanteZa
             using (WaitCursor waitCursor = new WaitCursor())
             {
                 IList selectedItems = lstExclusionRegistry.SelectedItems;
+                Dictionary<ExcludedFile, string> oldImagePaths = new Dictionary<ExcludedFile, string>();
                 foreach (object obj in selectedItems)
                 {
                     ExcludedFile file = (ExcludedFile)obj;
                     if ((file.ImagePath == "Images/TobeAdded.ico") ||
                         (file.ImagePath == "Images/Existed.ico"))
                     {
+                        oldImagePaths[file] = file.ImagePath;
                         file.DataSrcUpdate = ExcludedItemUpdateOption.Remove;
                         file.ImagePath = "Images/TobeRemoved.ico";
                     }
@@ -480,8 +514,22 @@ namespace LanteZa
                 }
                 catch (Exception excep)
                 {
+                    RevertExcludedItems(oldImagePaths);
                     MessageBox.Show(excep.Message, "Remove exclusion failed");
                 }
+            }
+        }
+
+        /// <summary>
+        /// Gives the items whose change the provider did not take their icons back, and clears their
+        /// marks so that a later update does not send the change again.
+        /// </summary>
+        private static void RevertExcludedItems(Dictionary<ExcludedFile, string> oldImagePaths)
+        {
+            foreach (KeyValuePair<ExcludedFile, string> item in oldImagePaths)
+            {
+                item.Key.DataSrcUpdate = ExcludedItemUpdateOption.None;
+                item.Key.ImagePath = item.Value;
             }
         }
 
