@@ -96,7 +96,7 @@ namespace LanteZa
                 }
                 catch (Exception ex)
                 {
-                    MessageBox.Show("Add registry key failed", ex.Message);
+                    MessageBox.Show(ex.Message, "Add registry key failed");
                 } 
 
                 // On failure or exception the entry is removed again, so the shared collection

@@ -117,7 +117,9 @@ namespace LanteZa
                 }
                 catch (Exception ex)
                 {
-                    MessageBox.Show("Change notification settings failed", ex.Message);
+                    MessageBox.Show(ex.Message, "Change notification settings failed");
+                    // The dialog stays open, so that Cancel can still restore the unsaved values.
+                    return;
                 }
             }
 

@@ -83,7 +83,9 @@ namespace LanteZa
                 }
                 catch (Exception ex)
                 {
-                    MessageBox.Show("Change UWF threshold size failed", ex.Message);
+                    MessageBox.Show(ex.Message, "Change UWF threshold size failed");
+                    // The dialog stays open, so that Cancel can still restore the unapplied size.
+                    return;
                 }
             }
 
