@@ -801,6 +801,7 @@ namespace LanteZa
                     {
                         string rkPath = rk.Name;
                         GetKeyValues(rkPath, keyValuePairs);
+                        rk.Close();
                     }
                 }
 
