@@ -18,7 +18,7 @@ namespace LanteZa
     {
         private WMIDataSource m_wmiDataSrc;
         private List<string> m_protectedVolumes = new List<string>();
-        private List<string> m_protectedDriverLetters = new List<string>();
+        private List<string> m_protectedDriveLetters = new List<string>();
         private UInt64 m_PhysicalMemSize;
         private int m_RebootDelayDefault;
         private int m_WarningPercentageDefault;
@@ -40,7 +40,7 @@ namespace LanteZa
             // Volume and drive letter lists are filled once here and passed to every exclusion and
             // commit call afterwards, so volumes protected later are not seen until a new instance
             // is created.
-            GetProtectedVolumesAndDrivers(m_protectedVolumes, m_protectedDriverLetters);
+            GetProtectedVolumesAndDrives(m_protectedVolumes, m_protectedDriveLetters);
         }
 
         /// <summary>
@@ -122,7 +122,7 @@ namespace LanteZa
             // data source supplies.
             lstFiles.Clear();
 
-            m_wmiDataSrc.GetOverlayCachedFiles(lstFiles, m_protectedVolumes, m_protectedDriverLetters);     
+            m_wmiDataSrc.GetOverlayCachedFiles(lstFiles, m_protectedVolumes, m_protectedDriveLetters);     
         }
 
         // Get UWF configuration
@@ -149,11 +149,11 @@ namespace LanteZa
                     {
                         // When no volume is protected the loop does not run and the result stays
                         // empty.
-                        strProtectedVolumes += this.m_protectedDriverLetters[i];
+                        strProtectedVolumes += this.m_protectedDriveLetters[i];
                     }
                     else
                     {
-                        strProtectedVolumes = strProtectedVolumes + ", " + this.m_protectedDriverLetters[i];
+                        strProtectedVolumes = strProtectedVolumes + ", " + this.m_protectedDriveLetters[i];
                     }
                 }
                 uwfConfig.ProtectedVolumes = strProtectedVolumes;
@@ -353,7 +353,7 @@ namespace LanteZa
 
                                 try
                                 {
-                                    m_wmiDataSrc.AddExclusion(file.FilePath, false, m_protectedVolumes, m_protectedDriverLetters);
+                                    m_wmiDataSrc.AddExclusion(file.FilePath, false, m_protectedVolumes, m_protectedDriveLetters);
                                 }
                                 catch (Exception ex)
                                 {
@@ -366,7 +366,7 @@ namespace LanteZa
                             {
                                 try
                                 {
-                                    m_wmiDataSrc.RemoveExclusionFile(file.FilePath, false, m_protectedVolumes, m_protectedDriverLetters);
+                                    m_wmiDataSrc.RemoveExclusionFile(file.FilePath, false, m_protectedVolumes, m_protectedDriveLetters);
                                 }
                                 catch (Exception ex)
                                 {
@@ -643,11 +643,11 @@ namespace LanteZa
                 {
                     if (file.DataSrcUpdate == ExcludedItemUpdateOption.Add)
                     {
-                        m_wmiDataSrc.AddExclusion(file.FilePath, false, m_protectedVolumes, m_protectedDriverLetters);
+                        m_wmiDataSrc.AddExclusion(file.FilePath, false, m_protectedVolumes, m_protectedDriveLetters);
                     }
                     else if (file.DataSrcUpdate == ExcludedItemUpdateOption.Remove)
                     {
-                        m_wmiDataSrc.RemoveExclusionFile(file.FilePath, false, m_protectedVolumes, m_protectedDriverLetters);
+                        m_wmiDataSrc.RemoveExclusionFile(file.FilePath, false, m_protectedVolumes, m_protectedDriveLetters);
                     }
                 }
                 catch
@@ -686,7 +686,7 @@ namespace LanteZa
             bool bRes = false;
             try
             {
-                bRes = m_wmiDataSrc.CommitFile(fullFileName, bCurrentSession, m_protectedVolumes, m_protectedDriverLetters);
+                bRes = m_wmiDataSrc.CommitFile(fullFileName, bCurrentSession, m_protectedVolumes, m_protectedDriveLetters);
             }
             catch
             {
@@ -810,13 +810,13 @@ namespace LanteZa
         }
 
         /// <summary>
-        /// Gets the protected volumes and drivers.
+        /// Gets the protected volumes and drives.
         /// </summary>
         /// <param name="volumes">An collection that stores volumes.</param>
-        /// <param name="drivers">An collection that stores drivers.</param>
-        private void GetProtectedVolumesAndDrivers(IList<string> volumes, IList<string> drivers)
+        /// <param name="drives">An collection that stores drives.</param>
+        private void GetProtectedVolumesAndDrives(IList<string> volumes, IList<string> drives)
         {
-            m_wmiDataSrc.GetProtectedVolumesAndDrivers(volumes, drivers);
+            m_wmiDataSrc.GetProtectedVolumesAndDrives(volumes, drives);
         }
 
         /// <summary>
@@ -831,8 +831,8 @@ namespace LanteZa
             }
 
             uwfConfig.ExcludedFiles.Clear();
-            IList<string> curUwfExcludedFiles = m_wmiDataSrc.GetExclusionFiles(true, m_protectedVolumes, m_protectedDriverLetters);
-            IList<string> nextUwfExcludedFiles = m_wmiDataSrc.GetExclusionFiles(false, m_protectedVolumes, m_protectedDriverLetters);
+            IList<string> curUwfExcludedFiles = m_wmiDataSrc.GetExclusionFiles(true, m_protectedVolumes, m_protectedDriveLetters);
+            IList<string> nextUwfExcludedFiles = m_wmiDataSrc.GetExclusionFiles(false, m_protectedVolumes, m_protectedDriveLetters);
 
             foreach (string oldFile in curUwfExcludedFiles)
             {

@@ -304,33 +304,33 @@ namespace LanteZa
             }
         }
 
-        public void GetProtectedVolumesAndDrivers(IList<string> volumes,IList<string> drivers)
+        public void GetProtectedVolumesAndDrives(IList<string> volumes,IList<string> drives)
         {
             // Both lists are filled in step. A null for either one makes this return with nothing
             // added.
-            if (volumes == null || drivers == null)
+            if (volumes == null || drives == null)
             {
                 return;
             }
             try
             {
                 m_uwfSearcher.Query = new ObjectQuery("SELECT * FROM UWF_Volume WHERE Protected = TRUE AND CurrentSession = TRUE");
-                string driver, volume;
+                string drive, volume;
 
                 foreach (ManagementObject m_uwfObject in m_uwfSearcher.Get())
                 {
-                    driver = (string)m_uwfObject["DriveLetter"];
+                    drive = (string)m_uwfObject["DriveLetter"];
                     volume = (string)m_uwfObject["VolumeName"];
-                    // volumes[i] and drivers[i] must describe the same volume. Every method below
+                    // volumes[i] and drives[i] must describe the same volume. Every method below
                     // that takes both lists depends on this pairing.
                     volumes.Add(volume);
                     // Volumes without a drive letter get an empty one, which is how their instance
                     // key reads. This keeps both lists the same length.
-                    if (driver == null)
+                    if (drive == null)
                     {
-                        driver = string.Empty;
+                        drive = string.Empty;
                     }
-                    drivers.Add(driver);
+                    drives.Add(drive);
                 }
             }
             catch (ManagementException e)
@@ -368,25 +368,25 @@ namespace LanteZa
             }
         }
 
-        public List<string> GetExclusionFiles(bool bCurrent, IList<string> protectedVolumes, IList<string> protectedDriverLetters)
+        public List<string> GetExclusionFiles(bool bCurrent, IList<string> protectedVolumes, IList<string> protectedDriveLetters)
         {
             List<string> lstFiles = new List<string>();
            
             try
             {
-                string driver=null;
+                string drive=null;
                 string volume=null;
                 string strPath=null;
 
                 for (var i = 0; i < protectedVolumes.Count; i++)
                 {
                     volume = protectedVolumes[i];
-                    driver = protectedDriverLetters[i];
+                    drive = protectedDriveLetters[i];
 
                     // Each volume instance is keyed by session, drive letter and volume name. All
                     // three must match an existing instance, or the bind fails.
                     strPath = string.Format("UWF_Volume.CurrentSession='{0}',DriveLetter='{1}',VolumeName='{2}'",
-                        bCurrent?"true":"false", driver, volume);
+                        bCurrent?"true":"false", drive, volume);
 
                     ManagementObject uwfObject = new ManagementObject("root\\standardcimv2\\embedded", strPath, null);
                     ManagementBaseObject output = uwfObject.InvokeMethod("GetExclusions", null, null);
@@ -403,7 +403,7 @@ namespace LanteZa
                             {
                                 // Exclusion paths come back relative to the volume. Adding the
                                 // drive prefix gives full paths, for example "C:" plus "\Temp".
-                                lstFiles.Add(driver + (string)mo["FileName"]);
+                                lstFiles.Add(drive + (string)mo["FileName"]);
                             }
                         }
                     }
@@ -448,21 +448,21 @@ namespace LanteZa
             return lstExclusions;
         }
 
-        public void RemoveAllExclusionFiles(bool bCurrentSession, IList<string> protectedVolumes, IList<string> protectedDriverLetters)
+        public void RemoveAllExclusionFiles(bool bCurrentSession, IList<string> protectedVolumes, IList<string> protectedDriveLetters)
         {
             try
             {
-                string driver=null;
+                string drive=null;
                 string volume=null;
                 string strPath=null;
 
                 for (var i = 0; i < protectedVolumes.Count; i++)
                 {
                     volume = protectedVolumes[i];
-                    driver = protectedDriverLetters[i];
+                    drive = protectedDriveLetters[i];
                     // Clears the exclusions on every protected volume for the chosen session. An
                     // exception partway through leaves the earlier volumes already cleared.
-                    strPath = string.Format("UWF_Volume.CurrentSession='{0}',DriveLetter='{1}',VolumeName='{2}'",bCurrentSession?"true":"false",driver,volume);
+                    strPath = string.Format("UWF_Volume.CurrentSession='{0}',DriveLetter='{1}',VolumeName='{2}'",bCurrentSession?"true":"false",drive,volume);
 
                     ManagementObject uwfObject = new ManagementObject("root\\standardcimv2\\embedded", strPath, null);
                     uwfObject.InvokeMethod("RemoveAllExclusions", null, null);
@@ -474,7 +474,7 @@ namespace LanteZa
             }
         }
 
-        public void RemoveExclusionFile(string fileName, bool bCurrentSession, IList<string> protectedVolumes, IList<string> protectedDriverLetters)
+        public void RemoveExclusionFile(string fileName, bool bCurrentSession, IList<string> protectedVolumes, IList<string> protectedDriveLetters)
         {
             if (fileName == null)
             {
@@ -482,25 +482,25 @@ namespace LanteZa
             }
             try
             {
-                string driver=null;
+                string drive=null;
                 string volume=null;
                 string strPath=null;
                 // Expects "X:\path". The part before the first colon picks the volume and the part
                 // after becomes the relative file name. If the input has no colon, root[1] throws.
                 string[] root = fileName.Split(new char[] { ':' });
                 fileName = root[1];
-                driver = root[0] + ":";
+                drive = root[0] + ":";
                 int i = 0;
 
-                for (; i < protectedDriverLetters.Count; i++)
+                for (; i < protectedDriveLetters.Count; i++)
                 {
-                    if (driver == protectedDriverLetters[i])
+                    if (drive == protectedDriveLetters[i])
                         break;
                 }
                 // If no drive letter matches, i equals Count and this index throws
                 // ArgumentOutOfRangeException, not a ManagementException.
                 volume = protectedVolumes[i];
-                strPath = string.Format("UWF_Volume.CurrentSession='{0}',DriveLetter='{1}',VolumeName='{2}'", bCurrentSession?"true":"false", driver, volume);
+                strPath = string.Format("UWF_Volume.CurrentSession='{0}',DriveLetter='{1}',VolumeName='{2}'", bCurrentSession?"true":"false", drive, volume);
 
                 ManagementObject uwfObject = new ManagementObject("root\\standardcimv2\\embedded", strPath, null);
                 ManagementBaseObject methodParams = uwfObject.GetMethodParameters("RemoveExclusion");
@@ -514,7 +514,7 @@ namespace LanteZa
             }
         }
 
-        public void AddExclusion(string fileName, bool bCurrentSession, IList<string> protectedVolumes, IList<string> protectedDriverLetters)
+        public void AddExclusion(string fileName, bool bCurrentSession, IList<string> protectedVolumes, IList<string> protectedDriveLetters)
         {
             if (fileName == null)
             {
@@ -522,23 +522,23 @@ namespace LanteZa
             }
             try
             {
-                string driver=null;
+                string drive=null;
                 string volume=null;
                 string strPath = null;
                 // Splits the same way as RemoveExclusionFile, so the same rules apply to the name
                 // format and to a drive with no match.
                 string[] root = fileName.Split(new char[] { ':' });
                 fileName = root[1];
-                driver = root[0] + ":";
+                drive = root[0] + ":";
                 int i = 0;
-                for (; i < protectedDriverLetters.Count; i++)
+                for (; i < protectedDriveLetters.Count; i++)
                 {
-                    if (driver == protectedDriverLetters[i])
+                    if (drive == protectedDriveLetters[i])
                         break;
                 }
                 volume = protectedVolumes[i];
                 strPath = string.Format("UWF_Volume.CurrentSession='{0}',DriveLetter='{1}',VolumeName='{2}'",
-                    bCurrentSession ? "true" : "false", driver, volume);
+                    bCurrentSession ? "true" : "false", drive, volume);
 
                 ManagementObject uwfObject = new ManagementObject("root\\standardcimv2\\embedded", strPath, null);
                 ManagementBaseObject methodParams = uwfObject.GetMethodParameters("AddExclusion");
@@ -587,7 +587,7 @@ namespace LanteZa
             }
         }
 
-        public void GetOverlayCachedFiles(IList<CachedFile> lstFiles, IList<string> protectedVolumes,IList<string> protectedDriverLetters)
+        public void GetOverlayCachedFiles(IList<CachedFile> lstFiles, IList<string> protectedVolumes,IList<string> protectedDriveLetters)
         {
             if (lstFiles == null)
             {
@@ -600,13 +600,13 @@ namespace LanteZa
                 ManagementObject uwfObject = new ManagementObject("root\\standardcimv2\\embedded", "UWF_Overlay.Id='UWF_Overlay'", null);
                 ManagementBaseObject methodParams = uwfObject.GetMethodParameters("GetOverlayFiles");
 
-                string driver=null;
+                string drive=null;
                 string volume=null;
 
                 for (var i = 0; i < protectedVolumes.Count; i++)
                 {
                     volume = protectedVolumes[i];
-                    driver = protectedDriverLetters[i];
+                    drive = protectedDriveLetters[i];
                     methodParams["Volume"] = volume;
 
                     // Volumes that return a nonzero status are skipped, so the result can miss
@@ -622,7 +622,7 @@ namespace LanteZa
                             foreach (var mo in cachedFiles)
                             {
                                 CachedFile cf = new CachedFile();
-                                cf.FileName = driver + (string)mo["FileName"];
+                                cf.FileName = drive + (string)mo["FileName"];
                                 // FileSize is read as ulong, so a file larger than 4 GB is shown
                                 // correctly.
                                 cf.FileSize = (ulong)mo["FileSize"];
@@ -638,7 +638,7 @@ namespace LanteZa
             }
         }
 
-        public bool CommitFile(string fileName, bool bCurrentSession, IList<string> protectedVolumes, IList<string> protectedDriverLetters)
+        public bool CommitFile(string fileName, bool bCurrentSession, IList<string> protectedVolumes, IList<string> protectedDriveLetters)
         {
             bool bResult = false;
             if (string.IsNullOrEmpty(fileName))
@@ -648,7 +648,7 @@ namespace LanteZa
 
             try
             {
-                string driver=null;
+                string drive=null;
                 string volume = null;
                 string strPath = null;
 
@@ -656,17 +656,17 @@ namespace LanteZa
                 // stay in the file name.
                 string[] root = fileName.Split(new char[] { ':' }, 2);
                 fileName = root[1];
-                driver = root[0] + ":";
+                drive = root[0] + ":";
                 int i = 0;
 
-                for (; i < protectedDriverLetters.Count; i++)
+                for (; i < protectedDriveLetters.Count; i++)
                 {
-                    if (driver == protectedDriverLetters[i])
+                    if (drive == protectedDriveLetters[i])
                         break;
                 }
                 volume = protectedVolumes[i];
                 strPath = string.Format("UWF_Volume.CurrentSession='{0}',DriveLetter='{1}',VolumeName='{2}'",
-                    bCurrentSession ? "true" : "false", driver, volume);
+                    bCurrentSession ? "true" : "false", drive, volume);
 
                 ManagementObject uwfObject = new ManagementObject("root\\standardcimv2\\embedded", strPath, null);
                 ManagementBaseObject methodParams = uwfObject.GetMethodParameters("CommitFile");

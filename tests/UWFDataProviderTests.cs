@@ -62,7 +62,7 @@ namespace LanteZa.Tests
         private static WMIDataSource DataSource(List<string> volumes, List<string> drives)
         {
             WMIDataSource dataSource = new WMIDataSource();
-            dataSource.GetProtectedVolumesAndDrivers(volumes, drives);
+            dataSource.GetProtectedVolumesAndDrives(volumes, drives);
             return dataSource;
         }
 
