@@ -60,9 +60,9 @@ namespace LanteZa
                     m_uwfSearcher.Query = new ObjectQuery("SELECT * FROM UWF_Filter");
                     // If several instances come back, the last one wins. If none come back, the
                     // default false is returned.
-                    foreach (ManagementObject m_uwfObject in m_uwfSearcher.Get())
+                    foreach (ManagementObject uwfObject in m_uwfSearcher.Get())
                     {
-                        bCurrentEnabled = (bool)m_uwfObject["CurrentEnabled"];
+                        bCurrentEnabled = (bool)uwfObject["CurrentEnabled"];
                     }
                 }
                 catch
@@ -81,9 +81,9 @@ namespace LanteZa
                 try
                 {
                     m_uwfSearcher.Query = new ObjectQuery("SELECT * FROM UWF_Filter");
-                    foreach (ManagementObject m_uwfObject in m_uwfSearcher.Get())
+                    foreach (ManagementObject uwfObject in m_uwfSearcher.Get())
                     {
-                        bNextEnabled = (bool)m_uwfObject["NextEnabled"];
+                        bNextEnabled = (bool)uwfObject["NextEnabled"];
                     }
                 }
                 catch
@@ -102,9 +102,9 @@ namespace LanteZa
                 // Servicing has one instance for the running session and one for the next session,
                 // and CurrentSession picks between them.
                 m_uwfSearcher.Query = new ObjectQuery("SELECT * FROM UWF_Servicing WHERE CurrentSession = True");
-                foreach (ManagementObject m_uwfObject in m_uwfSearcher.Get())
+                foreach (ManagementObject uwfObject in m_uwfSearcher.Get())
                 {
-                    bCurrentServicingEnabled = (bool)m_uwfObject["ServicingEnabled"];
+                    bCurrentServicingEnabled = (bool)uwfObject["ServicingEnabled"];
                 }
 
                 return bCurrentServicingEnabled;
@@ -117,9 +117,9 @@ namespace LanteZa
             {
                 bool bNextServicingEnabled = false;
                 m_uwfSearcher.Query = new ObjectQuery("SELECT * FROM UWF_Servicing WHERE CurrentSession = False");
-                foreach (ManagementObject m_uwfObject in m_uwfSearcher.Get())
+                foreach (ManagementObject uwfObject in m_uwfSearcher.Get())
                 {
-                    bNextServicingEnabled = (bool)m_uwfObject["ServicingEnabled"];
+                    bNextServicingEnabled = (bool)uwfObject["ServicingEnabled"];
                 }
                 return bNextServicingEnabled;
             }
@@ -158,9 +158,9 @@ namespace LanteZa
                 // NextMaximumSize reads the one that applies after restart. Returns 0 if no
                 // instance matches.
                 m_uwfSearcher.Query = new ObjectQuery("SELECT * FROM UWF_OverlayConfig WHERE CurrentSession = TRUE");
-                foreach (ManagementObject m_uwfObject in m_uwfSearcher.Get())
+                foreach (ManagementObject uwfObject in m_uwfSearcher.Get())
                 {
-                    uCurrentMaximumSize = (uint)m_uwfObject["MaximumSize"];
+                    uCurrentMaximumSize = (uint)uwfObject["MaximumSize"];
                 }
                 return uCurrentMaximumSize;
             }
@@ -172,9 +172,9 @@ namespace LanteZa
             {
                 uint uNextMaximumSize = 0;
                 m_uwfSearcher.Query = new ObjectQuery("SELECT * FROM UWF_OverlayConfig WHERE CurrentSession = False");
-                foreach (ManagementObject m_uwfObject in m_uwfSearcher.Get())
+                foreach (ManagementObject uwfObject in m_uwfSearcher.Get())
                 {
-                    uNextMaximumSize = (uint)m_uwfObject["MaximumSize"];
+                    uNextMaximumSize = (uint)uwfObject["MaximumSize"];
                 }
 
                 return uNextMaximumSize;
@@ -189,9 +189,9 @@ namespace LanteZa
                 // The overlay is a single instance, so the three overlay getters each query it
                 // again and return 0 if it is absent.
                 m_uwfSearcher.Query = new ObjectQuery("SELECT * FROM UWF_Overlay");
-                foreach (ManagementObject m_uwfObject in m_uwfSearcher.Get())
+                foreach (ManagementObject uwfObject in m_uwfSearcher.Get())
                 {
-                    uOverlayConsumption = (uint)m_uwfObject["OverlayConsumption"];
+                    uOverlayConsumption = (uint)uwfObject["OverlayConsumption"];
                 }
 
                 return uOverlayConsumption;
@@ -204,9 +204,9 @@ namespace LanteZa
             {
                 uint uWarningOverlayThreshold = 0;
                 m_uwfSearcher.Query = new ObjectQuery("SELECT * FROM UWF_Overlay");
-                foreach (ManagementObject m_uwfObject in m_uwfSearcher.Get())
+                foreach (ManagementObject uwfObject in m_uwfSearcher.Get())
                 {
-                    uWarningOverlayThreshold = (uint)m_uwfObject["WarningOverlayThreshold"];
+                    uWarningOverlayThreshold = (uint)uwfObject["WarningOverlayThreshold"];
                 }
 
                 return uWarningOverlayThreshold;
@@ -219,9 +219,9 @@ namespace LanteZa
             {
                 uint uCriticalOverlayThreshold = 0;
                 m_uwfSearcher.Query = new ObjectQuery("SELECT * FROM UWF_Overlay");
-                foreach (ManagementObject m_uwfObject in m_uwfSearcher.Get())
+                foreach (ManagementObject uwfObject in m_uwfSearcher.Get())
                 {
-                    uCriticalOverlayThreshold = (uint)m_uwfObject["CriticalOverlayThreshold"];
+                    uCriticalOverlayThreshold = (uint)uwfObject["CriticalOverlayThreshold"];
                 }
 
                 return uCriticalOverlayThreshold;
@@ -317,10 +317,10 @@ namespace LanteZa
                 m_uwfSearcher.Query = new ObjectQuery("SELECT * FROM UWF_Volume WHERE Protected = TRUE AND CurrentSession = TRUE");
                 string drive, volume;
 
-                foreach (ManagementObject m_uwfObject in m_uwfSearcher.Get())
+                foreach (ManagementObject uwfObject in m_uwfSearcher.Get())
                 {
-                    drive = (string)m_uwfObject["DriveLetter"];
-                    volume = (string)m_uwfObject["VolumeName"];
+                    drive = (string)uwfObject["DriveLetter"];
+                    volume = (string)uwfObject["VolumeName"];
                     // volumes[i] and drives[i] must describe the same volume. Every method below
                     // that takes both lists depends on this pairing.
                     volumes.Add(volume);
