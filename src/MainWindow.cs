@@ -29,7 +29,7 @@ namespace LanteZa
 
         SortAdorner m_excludedFilelstViewSortAdorner;
 
-        SortAdorner m_excludedRegostrylstViewSortAdorner;
+        SortAdorner m_excludedRegistrylstViewSortAdorner;
 
         #endregion
 
@@ -37,8 +37,8 @@ namespace LanteZa
 
         #region cached UI brush 
 
-        Brush m_ciriticalBrush;
-        Brush m_WaningBrush;
+        Brush m_criticalBrush;
+        Brush m_warningBrush;
         Brush m_normalBrush;
 
         #endregion
@@ -77,8 +77,8 @@ namespace LanteZa
             gridRoot.DataContext = m_uwfConfig;
 
             m_normalBrush = (Brush)FindResource("NormalBrush");
-            m_WaningBrush = (Brush)FindResource("WarningBrush");
-            m_ciriticalBrush = (Brush)FindResource("CriticalBrush");
+            m_warningBrush = (Brush)FindResource("WarningBrush");
+            m_criticalBrush = (Brush)FindResource("CriticalBrush");
 
             //init overlay consumption UI timer
             DispatcherTimer dispatcherTimer = new DispatcherTimer();
@@ -158,17 +158,17 @@ namespace LanteZa
                      }
                      else if (consumption >= m_uwfConfig.CriticalThreshold)
                      {
-                         if (overlayConsumptionBoarder.Background != m_ciriticalBrush)
+                         if (overlayConsumptionBoarder.Background != m_criticalBrush)
                          {
-                             overlayConsumptionBoarder.Background = m_ciriticalBrush;
+                             overlayConsumptionBoarder.Background = m_criticalBrush;
                              overlayConsumptiontxt.Foreground = Brushes.White;
                          }
                      }
                      else
                      {
-                         if (overlayConsumptionBoarder.Background != m_WaningBrush)
+                         if (overlayConsumptionBoarder.Background != m_warningBrush)
                          {
-                             overlayConsumptionBoarder.Background = m_WaningBrush;
+                             overlayConsumptionBoarder.Background = m_warningBrush;
                              overlayConsumptiontxt.Foreground = Brushes.Black;
                          }
                      }
@@ -713,18 +713,18 @@ namespace LanteZa
                 ListSortDirection newDir = ListSortDirection.Ascending;
                 // Mirrors the file exclusion sort; the Key column is the only one wired to this
                 // handler, so the stored adorner always belongs to it.
-                if (m_excludedRegostrylstViewSortAdorner != null)
+                if (m_excludedRegistrylstViewSortAdorner != null)
                 {
-                    if (m_excludedRegostrylstViewSortAdorner.Direction == newDir)
+                    if (m_excludedRegistrylstViewSortAdorner.Direction == newDir)
                         newDir = ListSortDirection.Descending;
 
-                    AdornerLayer.GetAdornerLayer(column).Remove(m_excludedRegostrylstViewSortAdorner);
+                    AdornerLayer.GetAdornerLayer(column).Remove(m_excludedRegistrylstViewSortAdorner);
                     collectionView.SortDescriptions.Clear();
                 }
-                m_excludedRegostrylstViewSortAdorner = new SortAdorner(column, newDir);
+                m_excludedRegistrylstViewSortAdorner = new SortAdorner(column, newDir);
 
                 // Apply sorting
-                AdornerLayer.GetAdornerLayer(column).Add(m_excludedRegostrylstViewSortAdorner);
+                AdornerLayer.GetAdornerLayer(column).Add(m_excludedRegistrylstViewSortAdorner);
                 collectionView.SortDescriptions.Add(new SortDescription("FilePath", newDir));
             }
         }

@@ -66,7 +66,7 @@ namespace LanteZa
     public partial class NotificationSettingDialog : Window
     {
         private UwfConfig m_uwfConfig = null;
-        private int m_tempWaningPecentage;
+        private int m_tempWarningPercentage;
         private int m_tempCriticalPercentage;
         private int m_tempRebootDelay;
 
@@ -79,7 +79,7 @@ namespace LanteZa
             // below let Cancel undo them.
             this.DataContext = m_uwfConfig;
 
-            m_tempWaningPecentage = m_uwfConfig.WaringPercentage;
+            m_tempWarningPercentage = m_uwfConfig.WaringPercentage;
             m_tempCriticalPercentage = m_uwfConfig.CriticalPercentage;
             m_tempRebootDelay = m_uwfConfig.RebootDelay;
         }
@@ -100,7 +100,7 @@ namespace LanteZa
                 try
                 {
                     // Each setting is sent only if it changed, with one provider call per setting.
-                    if (m_tempWaningPecentage != m_uwfConfig.WaringPercentage)
+                    if (m_tempWarningPercentage != m_uwfConfig.WaringPercentage)
                     {
                         App.DataProvider.UpdateUWFConfiguration(m_uwfConfig, UpdateOption.WarningPercentage);
                     }
@@ -132,7 +132,7 @@ namespace LanteZa
         /// </summary>
         private void cancelBtn_Click(object sender, RoutedEventArgs e)
         {
-            m_uwfConfig.WaringPercentage = m_tempWaningPecentage;
+            m_uwfConfig.WaringPercentage = m_tempWarningPercentage;
             m_uwfConfig.CriticalPercentage = m_tempCriticalPercentage;
             m_uwfConfig.RebootDelay = m_tempRebootDelay;
             this.Close();

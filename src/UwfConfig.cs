@@ -95,19 +95,19 @@ namespace LanteZa
             }
         }
 
-        private int m_iWaningPecentage;
+        private int m_iWarningPercentage;
         /// <summary>
         /// Bound by this exact name in XAML and in the group rule, so renaming it breaks both.
         /// </summary>
         public int WaringPercentage
         {
-            get { return m_iWaningPecentage; }
+            get { return m_iWarningPercentage; }
             set
             {
-                if (value == m_iWaningPecentage)
+                if (value == m_iWarningPercentage)
                     return;
 
-                m_iWaningPecentage = value;
+                m_iWarningPercentage = value;
                 Notify("WaringPercentage");
             }
         }
