@@ -116,9 +116,7 @@ namespace LanteZa
             {
                 // The provider call may block, so it runs on a new thread each tick and the result
                 // is marshalled back, keeping the UI responsive.
-                ThreadStart threadStart = new ThreadStart(UpdateConsumptionUI);
-                Thread workerThread = new Thread(threadStart);
-                workerThread.Start();
+                new Thread(UpdateConsumptionUI).Start();
             }
         }
 

@@ -7,7 +7,6 @@ using System.Management;
 namespace LanteZa
 {
     using System;
-    using System.Collections.Generic;
     using System.Security.Permissions;
     using System.Windows;
     using Microsoft.Win32;
@@ -56,14 +55,11 @@ namespace LanteZa
                 return x;
             }
 
-            double factor = Math.Pow(10, 2);
-            double tmp = x * factor;
+            double tmp = x * Math.Pow(10, 2);
             // The int cast truncates toward zero, so this rounds half up only for non-negative
             // inputs. Values above int.MaxValue / 100 overflow the cast.
             tmp = (int)(tmp + 0.5);
-            double result = tmp * Math.Pow(10, (-1) * 2);
-
-            return result;
+            return tmp * Math.Pow(10, -2);
         }
 
         public UInt64 PhysicalMemSize
@@ -169,8 +165,8 @@ namespace LanteZa
                 // gives 75; the scaled value is rounded too, since 0.29 * 100 falls just short of
                 // 29. A MaxOverlaySizeNext of zero makes the division yield infinity or NaN
                 // before the int cast.
-                uwfConfig.WaringPercentage = (int)Math.Round(Round((double)uwfConfig.WarningThreshold / (double)uwfConfig.MaxOverlaySizeNext) * 100);
-                uwfConfig.CriticalPercentage = (int)Math.Round(Round((double)uwfConfig.CriticalThreshold / (double)uwfConfig.MaxOverlaySizeNext) * 100);
+                uwfConfig.WaringPercentage = (int)Math.Round(Round((double)uwfConfig.WarningThreshold / uwfConfig.MaxOverlaySizeNext) * 100);
+                uwfConfig.CriticalPercentage = (int)Math.Round(Round((double)uwfConfig.CriticalThreshold / uwfConfig.MaxOverlaySizeNext) * 100);
 
                 // RebootDelay lives in this application's registry key rather than in WMI, and
                 // must be an int value or the cast throws.
@@ -231,7 +227,7 @@ namespace LanteZa
                             // percent gives 819.2, truncated by the uint cast to 819. Dividing by
                             // 100d keeps the percentage fractional instead of doing integer
                             // division.
-                            warninglev = (uint)((double)uiUwfConfig.MaxOverlaySizeNext * (uiUwfConfig.WaringPercentage / 100d));
+                            warninglev = (uint)(uiUwfConfig.MaxOverlaySizeNext * (uiUwfConfig.WaringPercentage / 100d));
                             m_wmiDataSrc.SetWarningThreshold(warninglev);
                             uiUwfConfig.WarningThreshold = warninglev;
                         }
@@ -243,7 +239,7 @@ namespace LanteZa
                         uint criticallev = 0;
                         try
                         {
-                            criticallev = (uint)((double)uiUwfConfig.MaxOverlaySizeNext * (uiUwfConfig.CriticalPercentage / 100d));
+                            criticallev = (uint)(uiUwfConfig.MaxOverlaySizeNext * (uiUwfConfig.CriticalPercentage / 100d));
                             m_wmiDataSrc.SetCriticalThreshold(criticallev);
                             uiUwfConfig.CriticalThreshold = criticallev;
                         }
@@ -261,7 +257,7 @@ namespace LanteZa
                         uint warninglev = 0;
                         try
                         {
-                            warninglev = (uint)((double)uiUwfConfig.MaxOverlaySizeNext * (uiUwfConfig.WaringPercentage / 100d));
+                            warninglev = (uint)(uiUwfConfig.MaxOverlaySizeNext * (uiUwfConfig.WaringPercentage / 100d));
                             m_wmiDataSrc.SetWarningThreshold(warninglev);
                             uiUwfConfig.WarningThreshold = warninglev;
                         }
@@ -279,7 +275,7 @@ namespace LanteZa
                         uint criticallev = 0;
                         try
                         {
-                            criticallev = (uint)((double)uiUwfConfig.MaxOverlaySizeNext * (uiUwfConfig.CriticalPercentage / 100d));
+                            criticallev = (uint)(uiUwfConfig.MaxOverlaySizeNext * (uiUwfConfig.CriticalPercentage / 100d));
                             m_wmiDataSrc.SetCriticalThreshold(criticallev);
                             uiUwfConfig.CriticalThreshold = criticallev;
                         }
@@ -551,7 +547,7 @@ namespace LanteZa
                 {
                     try
                     {
-                        uint warninglev = (uint)((double)uiUwfConfig.MaxOverlaySizeNext * (uiUwfConfig.WaringPercentage / 100d));
+                        uint warninglev = (uint)(uiUwfConfig.MaxOverlaySizeNext * (uiUwfConfig.WaringPercentage / 100d));
                         m_wmiDataSrc.SetWarningThreshold(warninglev);
                         uiUwfConfig.WarningThreshold = warninglev;
                     }
@@ -573,7 +569,7 @@ namespace LanteZa
 
                     try
                     {
-                        uint criticallev = (uint)((double)uiUwfConfig.MaxOverlaySizeNext * (uiUwfConfig.CriticalPercentage / 100d));
+                        uint criticallev = (uint)(uiUwfConfig.MaxOverlaySizeNext * (uiUwfConfig.CriticalPercentage / 100d));
                         m_wmiDataSrc.SetCriticalThreshold(criticallev);
                         uiUwfConfig.CriticalThreshold = criticallev;
                     }
@@ -597,7 +593,7 @@ namespace LanteZa
             {
                 try
                 {
-                    uint warninglev = (uint)((double)uiUwfConfig.MaxOverlaySizeNext * (uiUwfConfig.WaringPercentage / 100d));
+                    uint warninglev = (uint)(uiUwfConfig.MaxOverlaySizeNext * (uiUwfConfig.WaringPercentage / 100d));
                     m_wmiDataSrc.SetWarningThreshold(warninglev);
                     uiUwfConfig.WarningThreshold = warninglev;
                 }
@@ -612,7 +608,7 @@ namespace LanteZa
             {
                 try
                 {
-                    uint criticallev = (uint)((double)uiUwfConfig.MaxOverlaySizeNext * (uiUwfConfig.CriticalPercentage / 100d));
+                    uint criticallev = (uint)(uiUwfConfig.MaxOverlaySizeNext * (uiUwfConfig.CriticalPercentage / 100d));
                     m_wmiDataSrc.SetCriticalThreshold(criticallev);
                     uiUwfConfig.CriticalThreshold = criticallev;
                 }
@@ -799,8 +795,7 @@ namespace LanteZa
                     RegistryKey rk = key.OpenSubKey(subkey);
                     if (rk != null)
                     {
-                        string rkPath = rk.Name;
-                        GetKeyValues(rkPath, keyValuePairs);
+                        GetKeyValues(rk.Name, keyValuePairs);
                         rk.Close();
                     }
                 }

@@ -20,7 +20,7 @@ namespace LanteZa
 
         public WMIDataSource()
         {
-            m_uwfScope = new System.Management.ManagementScope("root\\standardcimv2\\embedded");
+            m_uwfScope = new ManagementScope("root\\standardcimv2\\embedded");
             m_uwfSearcher = new ManagementObjectSearcher();
             m_uwfSearcher.Scope = m_uwfScope;
         }
@@ -31,7 +31,7 @@ namespace LanteZa
             {
                 // Physical memory lives in root\CIMV2, not the filter namespace, so a separate
                 // scope is opened on the local machine.
-                ManagementScope msc = new ManagementScope(string.Format(@"\\{0}\root\CIMV2", "."), null);
+                ManagementScope msc = new ManagementScope(@"\\.\root\CIMV2", null);
                 msc.Connect();
                 // Query system for physical memory capacity
                 ObjectQuery oq = new ObjectQuery("SELECT Capacity FROM Win32_PhysicalMemory");
@@ -138,10 +138,10 @@ namespace LanteZa
                     {
                         // Any start mode other than "Disabled" counts as enabled. If the service
                         // is not found, the result stays true.
-                        bEnabled = ((string)queryObj["StartMode"] == "Disabled") ? false : true;
+                        bEnabled = (string)queryObj["StartMode"] != "Disabled";
                     }
                 }
-                catch (ManagementException e)
+                catch (ManagementException)
                 {
                     throw;
                 }
@@ -238,7 +238,7 @@ namespace LanteZa
                 ManagementObject uwfObject = new ManagementObject("root\\standardcimv2\\embedded","UWF_Filter.Id='UWF_Filter'",null);
                 uwfObject.InvokeMethod("Enable", null, null);
             }
-            catch (ManagementException e)
+            catch (ManagementException)
             {
                 throw;
             }
@@ -252,7 +252,7 @@ namespace LanteZa
                     ManagementObject uwfObject = new ManagementObject("root\\standardcimv2\\embedded","UWF_Filter.Id='UWF_Filter'",null);
                     uwfObject.InvokeMethod("Disable", null, null);
             }
-            catch (ManagementException e)
+            catch (ManagementException)
             {
                 throw;
             }
@@ -266,7 +266,7 @@ namespace LanteZa
                     ManagementObject uwfObject = new ManagementObject("root\\standardcimv2\\embedded", "UWF_Servicing.CurrentSession='False'", null);
                     uwfObject.InvokeMethod("Enable", null, null);
             }
-            catch (ManagementException e)
+            catch (ManagementException)
             {
                 throw;
             }
@@ -281,7 +281,7 @@ namespace LanteZa
                     uwfObject.InvokeMethod("Disable", null, null);
 
             }
-            catch (ManagementException e)
+            catch (ManagementException)
             {
                 throw;
             }
@@ -298,7 +298,7 @@ namespace LanteZa
                     methodParams["size"] = newSize;
                     uwfObject.InvokeMethod("SetMaximumSize", methodParams, null);
             }
-            catch (ManagementException e)
+            catch (ManagementException)
             {
                 throw;
             }
@@ -333,7 +333,7 @@ namespace LanteZa
                     drives.Add(drive);
                 }
             }
-            catch (ManagementException e)
+            catch (ManagementException)
             {
                 throw;
             }
@@ -347,7 +347,7 @@ namespace LanteZa
                     methodParams["size"] = newSize;
                     uwfObject.InvokeMethod("SetWarningThreshold", methodParams, null);
             }
-            catch (ManagementException e)
+            catch (ManagementException)
             {
                 throw;
             }
@@ -362,7 +362,7 @@ namespace LanteZa
                     methodParams["size"] = newSize;
                     uwfObject.InvokeMethod("SetCriticalThreshold", methodParams, null);
             }
-            catch (ManagementException e)
+            catch (ManagementException)
             {
                 throw;
             }
@@ -409,7 +409,7 @@ namespace LanteZa
                     }
                 }
             }
-            catch (ManagementException e)
+            catch (ManagementException)
             {
                 throw;
             }
@@ -441,7 +441,7 @@ namespace LanteZa
                     }
                 }
             }
-            catch (ManagementException e)
+            catch (ManagementException)
             {
                 throw;
             }
@@ -468,7 +468,7 @@ namespace LanteZa
                     uwfObject.InvokeMethod("RemoveAllExclusions", null, null);
                 }
             }
-            catch (ManagementException e)
+            catch (ManagementException)
             {
                 throw;
             }
@@ -508,7 +508,7 @@ namespace LanteZa
                 methodParams["FileName"] = fileName;
                 uwfObject.InvokeMethod("RemoveExclusion", methodParams, null);
             }
-            catch (ManagementException e)
+            catch (ManagementException)
             {
                 throw;
             }
@@ -546,7 +546,7 @@ namespace LanteZa
                 methodParams["FileName"] = fileName;
                 uwfObject.InvokeMethod("AddExclusion", methodParams, null);
             }
-            catch (ManagementException e)
+            catch (ManagementException)
             {
                 throw;
             }
@@ -564,7 +564,7 @@ namespace LanteZa
                 methodParams["RegistryKey"] = fileName;
                 uwfObject.InvokeMethod("AddExclusion", methodParams, null);
             }
-            catch (ManagementException e)
+            catch (ManagementException)
             {
                 throw;
             }
@@ -581,7 +581,7 @@ namespace LanteZa
                 methodParams["RegistryKey"] = fileName;
                 uwfObject.InvokeMethod("RemoveExclusion", methodParams, null);
             }
-            catch (ManagementException e)
+            catch (ManagementException)
             {
                 throw;
             }
@@ -632,7 +632,7 @@ namespace LanteZa
                     }
                 }
             }
-            catch (ManagementException e)
+            catch (ManagementException)
             {
                 throw;
             }
@@ -683,7 +683,7 @@ namespace LanteZa
 
                 return bResult;
             }
-            catch (ManagementException e)
+            catch (ManagementException)
             {
                 throw;
             }
@@ -718,7 +718,7 @@ namespace LanteZa
 
                 return bResult;
             }
-            catch (ManagementException e)
+            catch (ManagementException)
             {
                 throw;
             }
