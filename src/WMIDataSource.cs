@@ -431,10 +431,10 @@ namespace LanteZa
 
                 if (nStatus == 0)
                 {
-                    ManagementBaseObject[] files = (ManagementBaseObject[])output["ExcludedKeys"];
-                    if (files != null)
+                    ManagementBaseObject[] keys = (ManagementBaseObject[])output["ExcludedKeys"];
+                    if (keys != null)
                     {
-                        foreach (var mo in files)
+                        foreach (var mo in keys)
                         {
                             lstExclusions.Add((string)mo["RegistryKey"]);
                         }
@@ -552,7 +552,7 @@ namespace LanteZa
             }
         }
 
-        public void AddRegistryExclusion(string fileName, bool bCurrentSession)
+        public void AddRegistryExclusion(string registryKey, bool bCurrentSession)
         {
             try
             {
@@ -561,7 +561,7 @@ namespace LanteZa
                 ManagementBaseObject methodParams = uwfObject.GetMethodParameters("AddExclusion");
 
                 // The key string is passed to the method as given, with no check or change here.
-                methodParams["RegistryKey"] = fileName;
+                methodParams["RegistryKey"] = registryKey;
                 uwfObject.InvokeMethod("AddExclusion", methodParams, null);
             }
             catch (ManagementException)
@@ -570,7 +570,7 @@ namespace LanteZa
             }
         }
 
-        public void RemoveRegistryExclusion(string fileName, bool bCurrentSession)
+        public void RemoveRegistryExclusion(string registryKey, bool bCurrentSession)
         {
             try
             {
@@ -578,7 +578,7 @@ namespace LanteZa
                 ManagementObject uwfObject = new ManagementObject("root\\standardcimv2\\embedded", strPath, null);
                 ManagementBaseObject methodParams = uwfObject.GetMethodParameters("RemoveExclusion");
 
-                methodParams["RegistryKey"] = fileName;
+                methodParams["RegistryKey"] = registryKey;
                 uwfObject.InvokeMethod("RemoveExclusion", methodParams, null);
             }
             catch (ManagementException)
